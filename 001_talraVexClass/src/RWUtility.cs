@@ -122,11 +122,11 @@ namespace talraVex.Class
       Byte[] szRnd_t = new Byte[8];
       Byte[] rndCipher = new Byte[16];
 
-      Byte[] A3_KeyMS = new Byte[16] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 
-                                             0x00, 0x00, 0x00, 0x00, 0x00, 0x00 };
+      Byte[] A3_KeyMS = new Byte[16] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08, 0x09, 0x0A, 
+                                             0x0B, 0x0C, 0x0D, 0x0E, 0x0F, 0x10 };
 
       Byte[] rndCipher_t = new Byte[16];
-      Byte[] ciphERND_ICC = new Byte[16];
+      Byte[] ciphERND_ICC = new Byte[8];
 
       Byte[] ciphERND_ICC_t = new Byte[8];
       Byte[] rndR_t = new Byte[8];
@@ -241,7 +241,7 @@ namespace talraVex.Class
       {
         return (-4);
       }
-      sc.EncryptTripleDesEcbMode(ref rndCipher_t, ciphERND_ICC_t, rndCipher);
+      sc.EncryptTripleDesEcbMode(ref rndCipher_t, ciphERND_ICC_t, rndCipher_t);
 
 
       Array.Copy(rndCipher_t, 2, SystemPara.baRndCode, 0, 4);

@@ -90,11 +90,11 @@ namespace talraVex.Class
         #region ==============  SetS1B0CheckCode >>設定S1B0區塊CRC Check ==============
 
         /// <summary>
-        /// The XOR of bytes 0 to 14 is folded into byte 15. The result is only a true checksum if
-        /// byte 15 is zero on entry; calling this twice cancels it out.
+        /// Byte 15 is set to the XOR of bytes 0 to 14, whatever it held before.
         /// </summary>
         public static void SetS1B0CheckCode(ref byte[] s1b0Block)
         {
+            s1b0Block[15] = 0;
             for (int i = 0; i < 15; i++)
             {
                 s1b0Block[15] ^= s1b0Block[i];
@@ -442,7 +442,7 @@ namespace talraVex.Class
                     //2 byte空白
                     outData.Append(new string(' ', 4));
                     //卡片發行日
-                    outData.Append(ByteArrayToHexString(GenTimesByte(DateTime.Now)));
+                    outData.Append(ByteArrayToHexString(GenTimesByte(DateTime.Today)));
                     //卡片訂戶代號
                     outData.Append(SystemPara.MID);
                     //50 Byte 空白
@@ -461,7 +461,7 @@ namespace talraVex.Class
                     //有效期限
                     if (SystemPara.inProfileExpireDate.Year >= 1970)
                     {
-                        outData.Append(ByteArrayToHexString(GenTimesByte(SystemPara.inProfileExpireDate)));
+                        outData.Append(ByteArrayToHexString(GenTimesByte(SystemPara.inProfileExpireDate.Date)));
                     }
                     else
                     {

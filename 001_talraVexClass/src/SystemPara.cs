@@ -21,6 +21,8 @@ namespace talraVex.Class
         /// </summary>
         public static byte[] csn = new byte[4];
         public static byte[] MS_SKey = new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
+        public static byte[] ByteSSAM_ICC_Key = new byte[8];
+        public static byte[] baRndCode = new byte[4];
         public static string logPath = null;
         public static string Version = null;
 

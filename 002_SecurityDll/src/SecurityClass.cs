@@ -72,8 +72,8 @@ namespace SecurityDll
                 new TripleDESCryptoServiceProvider();
 
 
-            // Initialize the mode and padding to CBC and no padding.
-            tripleDesInstance .Mode = CipherMode .CBC;
+            // Initialize the mode to the caller's mode and no padding.
+            tripleDesInstance .Mode = mode;
             tripleDesInstance .Padding = PaddingMode .None ;
             tripleDesInstance .Key = desKey;
             tripleDesInstance .IV = iVector ;
