@@ -99,6 +99,7 @@ namespace talraVex.Class
 
       byte flag = 0;
       Int32 msgBufferLenth = messageBuffer.Length;
+      Array.Resize(ref messageBuffer, msgBufferLenth + 1); // 空訊息(只清畫面)時也有 messageBuffer[0] 可傳
 
       
       if (ClearScreen)
@@ -173,7 +174,7 @@ namespace talraVex.Class
 
       dwResult = CAS_ICCSendAPDU(SystemPara.hHandle, SystemPara.bSocket, ref SystemPara.sendAPDUCmd[0], SystemPara.uiSLen, ref SystemPara.baRspAPDU[0], ref SystemPara.uiRLen);
       Array.Copy(SystemPara.baRspAPDU, 0, SystemPara.SW, 0, 2);
-      if (dwResult != 0 && SystemPara.SW[0] != 0x90 && SystemPara.SW[1] != 0x00)
+      if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
         return (-2);
       }
@@ -237,7 +238,7 @@ namespace talraVex.Class
       Array.Copy(SystemPara.baRspAPDU, baGetRand, 10);
       Array.Copy(SystemPara.baRspAPDU, ciphERND_ICC_t, 8);
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
-      if (dwResult != 0 && SystemPara.SW[0] != 0x90 && SystemPara.SW[1] != 0x00)
+      if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
         return (-4);
       }
@@ -277,7 +278,7 @@ namespace talraVex.Class
                                  SystemPara.uiSLen, ref SystemPara.baRspAPDU[0], ref SystemPara.uiRLen);
       Array.Clear(SystemPara.SW, 0, 2);
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
-      if (dwResult != 0 && SystemPara.SW[0] != 0x90 && SystemPara.SW[1] != 0x00)
+      if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
         return (-5);
       }
@@ -311,7 +312,7 @@ namespace talraVex.Class
       Array.Clear(SystemPara.SW, 0, 2);
       Array.Copy(SystemPara.baRspAPDU, ciphERND_ICC, 8);
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
-      if (dwResult != 0 && SystemPara.SW[0] != 0x90 && SystemPara.SW[1] != 0x00)
+      if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
         return (-6);
       }

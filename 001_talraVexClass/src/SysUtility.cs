@@ -213,8 +213,9 @@ namespace talraVex.Class
         #region ==============  BindSocialSecurityCode >>將資料轉換成身份證字號 ==============
 
         /// <summary>
-        /// Reverses GetSocialSecurityCode. A second byte below 'A' is taken as a two-digit number,
-        /// and otherwise it is taken as a letter.
+        /// Reverses GetSocialSecurityCode. A second byte from 'A' to 'Z' is taken as a letter, and
+        /// otherwise it is taken as a two-digit number. A number from 65 to 90 packs to the same
+        /// byte as a letter, so it comes back as that letter.
         /// </summary>
         public static string BindSocialSecurityCode(byte[] byteSSC)
         {
@@ -240,7 +241,7 @@ namespace talraVex.Class
 
             //B區塊為1位字母+1位數字
             B = HexStringToByteArray(strHS.Substring(2, 2));
-            if (B[0].CompareTo(Convert.ToByte(Convert.ToChar("A"))) < 0)
+            if (B[0].CompareTo(Convert.ToByte(Convert.ToChar("A"))) < 0 || B[0].CompareTo(Convert.ToByte(Convert.ToChar("Z"))) > 0)
             {
                 temp[0] = B[0];
                 strSSC = strSSC + BitConverter.ToInt32(temp, 0).ToString().PadLeft(2, '0');
@@ -663,7 +664,8 @@ namespace talraVex.Class
 
         /// <summary>
         /// Copies srcLen bytes, at most 4, starting at srcOffset into the low end of a
-        /// little-endian int.
+        /// little-endian int. A 2- or 3-byte value whose top byte is 0xFF is negative and is
+        /// sign-extended; a single byte stays 0 to 255.
         /// </summary>
         public static int ParseByteToInteger(Byte[] srcByte, int srcOffset, int srcLen)
         {
@@ -674,10 +676,12 @@ namespace talraVex.Class
                 int4Byte[i - srcOffset] = srcByte[i];
             }
             //如果長度是負的做進位
-            if ((srcLen < 4) && (int4Byte[1] == 0xff))
+            if ((srcLen > 1) && (srcLen < 4) && (int4Byte[srcLen - 1] == 0xff))
             {
-                int4Byte[2] = 0xff;
-                int4Byte[3] = 0xff;
+                for (int i = srcLen; i < 4; i++)
+                {
+                    int4Byte[i] = 0xff;
+                }
             }
             rtnInt = BitConverter.ToInt32(int4Byte, 0);
             return rtnInt;

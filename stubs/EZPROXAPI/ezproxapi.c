@@ -3,7 +3,8 @@
  * Not the device: only the calls that RWUtility makes, answered plainly.
  * - The card on the reader is the text file named by EZPROX_CARD: 64 lines of 32 hex digits,
  *   Mifare blocks 0 to 63. No such file means no card. Keys and authentication are not checked.
- * - The SAM answers each APDU with as many random bytes as it asks for (Le), then 90 00.
+ * - The SAM answers each APDU with as many random bytes as it asks for (Le), then 90 00;
+ *   with EZPROX_SAM_FAIL=n, the n-th APDU of the run gets no answer and the call fails.
  * - The LCD is standard output: each message, Big5 on the device, is printed as UTF-8.
  */
 #include <iconv.h>
@@ -13,6 +14,8 @@
 #include <sys/random.h>
 
 #define BLOCKS 64
+
+static int apdus = 0;
 
 static int load_card(unsigned char card[BLOCKS][16])
 {
@@ -90,6 +93,9 @@ int CAS_ICCSendAPDU(int hHandle, unsigned char bSocketID, unsigned char *baAPDU,
 		unsigned char *baRBuf, int *uiRLen)
 {
 	int le = 0;
+	const char *fail = getenv("EZPROX_SAM_FAIL");
+	if (fail && atoi(fail) == ++apdus)
+		return -1;
 	if (uiSLen == 5)
 		le = baAPDU[4];
 	else if (uiSLen == 5 + baAPDU[4] + 1)

@@ -46,7 +46,7 @@ namespace talraVex.Tests
             return card;
         }
 
-        int Run(string cmdType)
+        int Run(string cmdType, string samFail = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "talraVex.exe") + "\" " + cmdType)
             {
@@ -58,6 +58,8 @@ namespace talraVex.Tests
             psi.EnvironmentVariables["EZPROX_CARD"] = CardFile;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["LANG"] = "C.UTF-8";
+            if (samFail != null)
+                psi.EnvironmentVariables["EZPROX_SAM_FAIL"] = samFail;
             using (Process p = Process.Start(psi))
             {
                 output = p.StandardOutput.ReadToEnd();
@@ -89,6 +91,23 @@ namespace talraVex.Tests
                 Assert.Contains(string.Format("交易紀錄：{0:D3} 2030/12/31 23:59:59 電子票值扣款進站/進場 {1} {2}", i, 10 * i, 100 - 10 * i), output);
             string log = File.ReadAllText(Directory.GetFiles(Path.Combine(work, "Log"), "*.dat").Single());
             Assert.Contains("Success:" + Csn, log);
+
+            // an ID whose second and third digits, 91, pack above 'Z'
+            card[24] = "037F9BBC72415B172D43080000001A2B";
+            File.WriteAllLines(CardFile, card);
+            Assert.Equal(0, Run("1"));
+            Assert.Contains("身分證字號：A912345678", output);
+        }
+
+        [Theory]
+        [InlineData("1", -2)]
+        [InlineData("3", -4)]
+        [InlineData("4", -5)]
+        [InlineData("5", -6)]
+        public void ReadStopsAtTheSamStepThatGetsNoAnswer(string apdu, int code)
+        {
+            Assert.Equal(code, Run("1", apdu));
+            Assert.Contains(code + " ", output);
         }
 
         [Fact]
