@@ -144,7 +144,7 @@ namespace talraVex.Class
       dwResult = CAS_ICCPowerOn(SystemPara.hHandle, SystemPara.bSocket, 02, 0x00, 0x00, 0, ref strATR[0], ref iLen);
       if (dwResult != 0)
       {
-        return (-1);
+        return (int)SystemPara.msgCode.SAM_MODULE_POWER_ON_ERR;
       }
       //--------------------------------------------
       //   Step 1-1: Select File(ADF-519)
@@ -176,7 +176,7 @@ namespace talraVex.Class
       Array.Copy(SystemPara.baRspAPDU, 0, SystemPara.SW, 0, 2);
       if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
-        return (-2);
+        return (int)SystemPara.msgCode.SELECT_AID_ERR;
       }
 
       //-------------------------------------------------------
@@ -203,7 +203,7 @@ namespace talraVex.Class
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
       if (dwResult != 0)
       {
-        return (-3);
+        return (int)SystemPara.msgCode.GET_DATA_ERR;
       }
 
 
@@ -240,7 +240,7 @@ namespace talraVex.Class
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
       if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
-        return (-4);
+        return (int)SystemPara.msgCode.GET_RANDOM_ERR;
       }
       sc.EncryptTripleDesEcbMode(ref rndCipher_t, ciphERND_ICC_t, rndCipher_t);
 
@@ -280,7 +280,7 @@ namespace talraVex.Class
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
       if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
-        return (-5);
+        return (int)SystemPara.msgCode.RESET_ERR;
       }
 
       //--------------------------------------------
@@ -314,7 +314,7 @@ namespace talraVex.Class
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
       if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
       {
-        return (-6);
+        return (int)SystemPara.msgCode.GET_SESSION_KEY_ERR;
       }
 
 
@@ -378,7 +378,7 @@ namespace talraVex.Class
       }
       if (ret != 0)
       {
-        return (-7);
+        return (int)SystemPara.msgCode.POLLING_NO_CARD;
       }
       Array.Copy(baCSN, 0, SystemPara.csn, 0, 4);
       SystemPara.MID = BitConverter.ToString(SystemPara.csn).Replace("-", "");
@@ -405,7 +405,7 @@ namespace talraVex.Class
         SystemPara.IssueStatus = SysUtility.m_getIssueStatus(SystemPara.SXB0Data[14]);
         if (SystemPara.IssueStatus.Equals("已初始化") || SystemPara.IssueStatus.Equals("已個人化"))
         {
-          return (-20);
+          return (int)SystemPara.msgCode.MIFARE_IssueStatus_ERR_Already_Open;
         }
 
 
@@ -437,11 +437,11 @@ namespace talraVex.Class
       {
         if (!SystemPara.inTicketType.Equals(SystemPara.SXB0Data[0]))
         {
-          return (-14);
+          return (int)SystemPara.msgCode.MIFARE_CardType_ERR;
         }
         if (!SystemPara.inAreaCode.Equals(SystemPara.SXB0Data[3]))
         {
-          return (-13);
+          return (int)SystemPara.msgCode.MIFARE_AreaCode_ERR;
         }
       }
       else
@@ -477,13 +477,13 @@ namespace talraVex.Class
 				SystemPara.ulRtn = CAS_MifareWriteBlock(SystemPara.hHandle, 4, ref SystemPara.SXB0Data[0]);
 				if (SystemPara.ulRtn != 0)
 				{
-					return -12;
+					return (int)SystemPara.msgCode.MIFARE_WRITEBLOCK_ERR;
 				}
 				SystemPara.IssueStatus = SysUtility.m_getIssueStatus((SystemPara.SXB0Data[14]));
 			}
 			else
 			{
-				return (-19);
+				return (int)SystemPara.msgCode.MIFARE_IssueStatus_ERR;
 			}
         }
 
@@ -513,7 +513,7 @@ namespace talraVex.Class
         SystemPara.ulRtn = CAS_MifareWriteBlock(SystemPara.hHandle, 24, ref SystemPara.SXB0Data[0]);
         if (SystemPara.ulRtn != 0)
         {
-          return -12;
+          return (int)SystemPara.msgCode.MIFARE_WRITEBLOCK_ERR;
         }
       }
       else
@@ -656,7 +656,7 @@ namespace talraVex.Class
       ret = GetMifareKey(SystemPara.csn, szGetMifareData, ref key3Buf);
       if (ret != 0)
       {
-        return (-8);
+        return (int)SystemPara.msgCode.GET_MIFAREKEY_ERR;
       }
 
       //combine key list
@@ -708,13 +708,13 @@ namespace talraVex.Class
       dwResult = CAS_MifareLoadKey(SystemPara.hHandle, ref baRBuf[0]);
       if (dwResult != 0)
       {
-        return (-9);
+        return (int)SystemPara.msgCode.MIFARE_LOADKEY_ERR;
       }
 
       dwResult = CAS_MifareAuth(SystemPara.hHandle, bKeyType, (byte)(iSect * 4), ref baCSN[0]);
       if (dwResult != 0)
       {
-        return (-10);
+        return (int)SystemPara.msgCode.MIFARE_AUTH_ERR;
       }
 
       for (int i = 0; i < iBlk; i++)
@@ -722,7 +722,7 @@ namespace talraVex.Class
         dwResult = CAS_MifareReadBlock(SystemPara.hHandle, (byte)((iSect * 4) + i), ref baBBuf[0]);
         if (dwResult != 0)
         {
-          return (-11);
+          return (int)SystemPara.msgCode.MIFARE_READBLOCK_ERR;
         }
         switch (i)
         {

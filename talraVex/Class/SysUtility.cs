@@ -326,7 +326,7 @@ namespace talraVex.Class
         {
             String readData = SystemPara.AFilePath + SystemPara.MID + ".txt";
             string data = String.Empty;
-            int iRetn = -15;
+            int iRetn = (int)SystemPara.msgCode.File_Input_ERR;
 
             if (File.Exists(readData))
             {
@@ -354,7 +354,7 @@ namespace talraVex.Class
                             {
                                 if (!SystemPara.inPerID.Length.Equals(10))
                                 {
-                                    return -15;
+                                    return (int)SystemPara.msgCode.File_Input_ERR;
                                 }
                             }
                             SystemPara.inVeriCode = data.Substring(16, 4).Trim();
@@ -362,7 +362,7 @@ namespace talraVex.Class
                             {
                                 if (!SystemPara.inVeriCode.Length.Equals(4))
                                 {
-                                    return -15;
+                                    return (int)SystemPara.msgCode.File_Input_ERR;
                                 }
                             }
                             // The result of TryParseExact is ignored. A bad date leaves
@@ -373,23 +373,23 @@ namespace talraVex.Class
                         }
                         else
                         {
-                            iRetn = -15;
+                            iRetn = (int)SystemPara.msgCode.File_Input_ERR;
                         }
                     }
                     else
                     {
-                        iRetn = -15;
+                        iRetn = (int)SystemPara.msgCode.File_Input_ERR;
                     }
                 }
                 catch (Exception)
                 {
-                    iRetn = -15;
+                    iRetn = (int)SystemPara.msgCode.File_Input_ERR;
                 }
             }
             else
             {
                 //程式結束
-                return -16;
+                return (int)SystemPara.msgCode.File_NoExist_ERR;
             }
 
             return iRetn;
@@ -493,7 +493,7 @@ namespace talraVex.Class
             }
             catch (Exception)
             {
-                return -98;
+                return (int)SystemPara.msgCode.System_Exception;
             }
         }
         #endregion

@@ -75,8 +75,8 @@ namespace talraVex.Class
         public static string add_loc = null;
 
         /// <summary>
-        /// Result codes returned by the helpers. File_Input_ERR (-15), File_NoExist_ERR (-16) and
-        /// System_Exception (-98) match the literals used in SysUtility.
+        /// Result codes returned by the helpers. Each name is the entry of Message.resx that holds
+        /// the code's message.
         /// </summary>
         public enum msgCode
         {
