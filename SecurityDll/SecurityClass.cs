@@ -83,8 +83,6 @@ namespace SecurityDll
                 = tripleDesInstance .CreateDecryptor();
             // Create the streams used for decryption.
 
-            Byte[] cipherData  =  encData  ;
-
             MemoryStream plainTextMemoryStream = new MemoryStream( );
             CryptoStream decryptCryptoStream = 
                 new CryptoStream( 
@@ -92,7 +90,7 @@ namespace SecurityDll
                     tripleDesDecryptor ,
                     CryptoStreamMode .Write );
 
-            decryptCryptoStream.Write( cipherData, 0, cipherData .Length );
+            decryptCryptoStream.Write( encData, 0, encData .Length );
             decryptCryptoStream .FlushFinalBlock( );
             decryptCryptoStream .Close( );
             // Read the decrypted bytes from the memory stream
@@ -114,8 +112,6 @@ namespace SecurityDll
             ICryptoTransform decryptor
                 = cryptoAlgorithm.CreateDecryptor();
 
-            Byte[] tempbuffer = cipherData  ;
-
             MemoryStream plainTextMemoryStream = new MemoryStream();
             CryptoStream decryptCryptoStream = 
                 new CryptoStream(
@@ -123,7 +119,7 @@ namespace SecurityDll
                     decryptor,
                     CryptoStreamMode .Write );
             decryptCryptoStream.Write( 
-                tempbuffer, 0, tempbuffer .Length );
+                cipherData, 0, cipherData .Length );
 
             decryptCryptoStream .FlushFinalBlock( );
             decryptCryptoStream .Close( );
@@ -146,8 +142,6 @@ namespace SecurityDll
             ICryptoTransform encryptor
                 = cryptoAlgorithm.CreateEncryptor();
 
-            Byte[] tempbuffer = plainData  ;
-
             MemoryStream cipherTextMemoryStream = new MemoryStream();
             CryptoStream encryptCryptoStream = 
                 new CryptoStream(
@@ -156,7 +150,7 @@ namespace SecurityDll
                     CryptoStreamMode .Write );
 
             encryptCryptoStream.Write(
-                tempbuffer, 0, tempbuffer .Length );
+                plainData, 0, plainData .Length );
             encryptCryptoStream.FlushFinalBlock();
             encryptCryptoStream .Close();
 

@@ -111,7 +111,7 @@ namespace talraVex.Class
         flag = 0x00;
       }
 
-      return CAS_Display(SystemPara.hHandle, flag, (byte)(col), (byte)(row), ref messageBuffer[0], Convert.ToInt32(msgBufferLenth));
+      return CAS_Display(SystemPara.hHandle, flag, col, row, ref messageBuffer[0], msgBufferLenth);
 
     }
 
@@ -168,10 +168,6 @@ namespace talraVex.Class
       SystemPara.sendAPDUCmd[15] = 0x07;
       SystemPara.sendAPDUCmd[16] = 0x00;
 
-      //換字串Byte[]
-      Byte[] sApduCmd = new Byte[17];
-      Array.Copy(SystemPara.sendAPDUCmd, sApduCmd, 17);
-
       dwResult = CAS_ICCSendAPDU(SystemPara.hHandle, SystemPara.bSocket, ref SystemPara.sendAPDUCmd[0], SystemPara.uiSLen, ref SystemPara.baRspAPDU[0], ref SystemPara.uiRLen);
       Array.Copy(SystemPara.baRspAPDU, 0, SystemPara.SW, 0, 2);
       if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
@@ -189,16 +185,12 @@ namespace talraVex.Class
       SystemPara.sendAPDUCmd[2] = 0x01;
       SystemPara.sendAPDUCmd[3] = 0x00;
       SystemPara.sendAPDUCmd[4] = 0x08;
-      Byte[] baRndCmd5 = new Byte[5] { 164, 24, 1, 0, 8 };
-      Byte[] baRnd_Rc_45 = new Byte[10];
-      Array.Copy(SystemPara.sendAPDUCmd, baRndCmd5, 5);
       SystemPara.uiSLen = 5;
 
       
       dwResult = CAS_ICCSendAPDU(SystemPara.hHandle, SystemPara.bSocket, ref SystemPara.sendAPDUCmd[0],
                                                    SystemPara.uiSLen, ref SystemPara.baRspAPDU[0], ref SystemPara.uiRLen);
       Array.Clear(SystemPara.SW, 0, 2);
-      Array.Copy(SystemPara.baRspAPDU, baRnd_Rc_45, 10);
       Array.Copy(SystemPara.baRspAPDU, szRnd_t, 8);
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
       if (dwResult != 0)
@@ -228,14 +220,10 @@ namespace talraVex.Class
       SystemPara.sendAPDUCmd[2] = 0x00;
       SystemPara.sendAPDUCmd[3] = 0x00;
       SystemPara.sendAPDUCmd[4] = 0x08;
-      Byte[] baCmd5 = new Byte[5] { 164, 10, 0, 0, 8 };
-      Byte[] baGetRand = new Byte[10];
-      Array.Copy(SystemPara.sendAPDUCmd, baCmd5, 5);
       SystemPara.uiSLen = 5;
 
       dwResult = CAS_ICCSendAPDU(SystemPara.hHandle, SystemPara.bSocket, ref SystemPara.sendAPDUCmd[0], SystemPara.uiSLen, ref SystemPara.baRspAPDU[0], ref SystemPara.uiRLen);
       Array.Clear(SystemPara.SW, 0, 2);
-      Array.Copy(SystemPara.baRspAPDU, baGetRand, 10);
       Array.Copy(SystemPara.baRspAPDU, ciphERND_ICC_t, 8);
       Array.Copy(SystemPara.baRspAPDU, 8, SystemPara.SW, 0, 2);
       if (dwResult != 0 || SystemPara.SW[0] != 0x90 || SystemPara.SW[1] != 0x00)
@@ -270,8 +258,6 @@ namespace talraVex.Class
       }
 
 
-      Byte[] Apdu3 = new Byte[29];
-      Array.Copy(SystemPara.sendAPDUCmd, Apdu3, 29);
       SystemPara.uiSLen = 29;
 
       dwResult = CAS_ICCSendAPDU(SystemPara.hHandle, SystemPara.bSocket, ref SystemPara.sendAPDUCmd[0],
@@ -302,8 +288,6 @@ namespace talraVex.Class
       SystemPara.sendAPDUCmd[13] = 0x08;
 
 
-      Byte[] Apdu4 = new Byte[14];
-      Array.Copy(SystemPara.sendAPDUCmd, Apdu4, 14);
       SystemPara.uiSLen = 14;
       
 
@@ -770,7 +754,6 @@ namespace talraVex.Class
 
       int kl = 6 * (mifareKey.Length / 6);
       int pl = kl + (8 - (kl % 8));
-      int szSApduCmd = pl + 2;
 
       //-------------------------------------------------------
       //  Step 3: Get mifare key
@@ -786,17 +769,13 @@ namespace talraVex.Class
       }
       SystemPara.sendAPDUCmd[0x1D] = Convert.ToByte(pl);
 
-      Byte[] sApduCmd = new Byte[30];
-      Byte[] rApduCmd = new Byte[szSApduCmd];
       Byte[] valueCipher = new Byte[pl];
-      Array.Copy(SystemPara.sendAPDUCmd, sApduCmd, 30);
       SystemPara.uiSLen = 30;
       
 
       ret = CAS_ICCSendAPDU(SystemPara.hHandle, SystemPara.bSocket, ref SystemPara.sendAPDUCmd[0], SystemPara.uiSLen,
         ref SystemPara.baRspAPDU[0], ref SystemPara.uiRLen);
       Array.Clear(SystemPara.SW, 0, 2);
-      Array.Copy(SystemPara.baRspAPDU, rApduCmd, szSApduCmd);
       Array.Copy(SystemPara.baRspAPDU, valueCipher, pl);
       Array.Copy((SystemPara.baRspAPDU), pl, SystemPara.SW, 0, 2);
 

@@ -39,7 +39,7 @@ namespace talraVex.Class
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
             {
-                buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             }
             return buffer;
         }
@@ -115,7 +115,7 @@ namespace talraVex.Class
                                 (unixTime[srcIndex + 2] * Math.Pow(256, 2)) +
                                 (unixTime[srcIndex + 3] * Math.Pow(256, 3));
 
-            DateTime dt = unixtimestamp.AddSeconds((double)doubletime);
+            DateTime dt = unixtimestamp.AddSeconds(doubletime);
             dt = dt.AddHours(8);
             return dt.ToString("yyyy/MM/dd HH:mm:ss");
         }
@@ -225,8 +225,8 @@ namespace talraVex.Class
             strHS = strHS.Replace(" ", "");
 
             //將asc值轉成字母
-            byte[] A, B, F;
-            char[] a, b, f;
+            byte[] A, B;
+            char[] a, b;
             // Only temp[0] is ever written, so BitConverter.ToInt32 gives that single byte as an
             // unsigned value from 0 to 255.
             byte[] temp = new byte[4];
@@ -292,11 +292,8 @@ namespace talraVex.Class
         /// </summary>
         public static string BindVeriCode(byte[] byteSSC)
         {
-            string strSSC = "";
             //將ByteArray轉成HexString
-            strSSC = ByteArrayToHexString(byteSSC);
-
-            return strSSC;
+            return ByteArrayToHexString(byteSSC);
         }
         #endregion
         #region ==============  GenTimesByte >>轉換日期型態(過日產生UnixTime 23:59:59秒時間共4Byte) Function(return Byte[]) ==============
@@ -507,7 +504,6 @@ namespace talraVex.Class
         {
             StringBuilder logMessage = new StringBuilder();
             string transFlag = string.Empty;
-            string authStatus = string.Empty;
             string tSplit = "～";
             if (SystemPara.ulRtn.Equals(0))
             {
@@ -652,9 +648,7 @@ namespace talraVex.Class
         public static int Convert4BytesToInt(byte[] srcData)
         {
             int Rtncode = 0;
-            byte[] databuf;
-            byte[] temp = new byte[4];
-            databuf = temp;
+            byte[] databuf = new byte[4];
             Array.Copy(srcData, 0, databuf, 0, 4);
             Rtncode = BitConverter.ToInt32(databuf, 0);
             return Rtncode;
