@@ -118,7 +118,7 @@ namespace talraVex.Class
     public static int Q3KSAMInit()
     {
       int dwResult;
-      Byte[] strATR = new Byte[40];
+      Byte[] baATR = new Byte[40];
       int iLen = 0;
       Byte[] szRnd_t = new Byte[8];
       Byte[] rndCipher = new Byte[16];
@@ -141,7 +141,7 @@ namespace talraVex.Class
       //              ADF-519
       //-----------------------------------------------
 
-      dwResult = CAS_ICCPowerOn(SystemPara.hHandle, SystemPara.bSocket, 02, 0x00, 0x00, 0, ref strATR[0], ref iLen);
+      dwResult = CAS_ICCPowerOn(SystemPara.hHandle, SystemPara.bSocket, 02, 0x00, 0x00, 0, ref baATR[0], ref iLen);
       if (dwResult != 0)
       {
         return (int)SystemPara.msgCode.SAM_MODULE_POWER_ON_ERR;
@@ -335,9 +335,9 @@ namespace talraVex.Class
     {
       Int32 idx = 0;
       Int32 ret = 0;
-      Byte CardK3 = 0x60;
-      Byte SextSecter = 0x61;
-      Byte[] cmmCommand = new byte[18];
+      Byte bKeyTypeA = 0x60;
+      Byte bKeyTypeB = 0x61;
+      Byte[] key3Buf = new byte[18];
       Byte[] rData = new Byte[16];
       Byte[] bATQA = new Byte[2];
       Byte bSAK = 0;
@@ -345,7 +345,7 @@ namespace talraVex.Class
 
       Byte[] baCSN = new Byte[20];
       Byte[] keyList = new Byte[256];
-      Byte[,] foreKey = new Byte[16, 6];
+      Byte[,] keyBuf = new Byte[16, 6];
       Byte[] keyMapList = new Byte[256];
 
 
@@ -370,7 +370,7 @@ namespace talraVex.Class
       //-------------------------------------------------------
       //  Step 2-2.0: Get Key and key list
       //-------------------------------------------------------
-      ret = GetNPutKey(cmmCommand, keyMapList, ref foreKey);
+      ret = GetNPutKey(key3Buf, keyMapList, ref keyBuf);
       if (ret != 0)
       {
         return ret;
@@ -381,7 +381,7 @@ namespace talraVex.Class
       //-------------------------------------------------------
       if (SystemPara.inCmdType.Equals("2"))
       {
-        SystemPara.ulRtn = AuthNReadSector(1, 1, keyList, foreKey, SextSecter, baCSN, rData);
+        SystemPara.ulRtn = AuthNReadSector(1, 1, keyList, keyBuf, bKeyTypeB, baCSN, rData);
         if (SystemPara.ulRtn != 0)
         {
           return SystemPara.ulRtn;
@@ -403,7 +403,7 @@ namespace talraVex.Class
       //-------------------------------------------------------
       //  Step 2-2.2: Get Sextxx block info.(Sect 0 is UID, Sect 7 is card type)
       //-------------------------------------------------------
-      SystemPara.ulRtn = AuthNReadSector(0, 1, keyList, foreKey, SextSecter, baCSN, rData);
+      SystemPara.ulRtn = AuthNReadSector(0, 1, keyList, keyBuf, bKeyTypeB, baCSN, rData);
       if (SystemPara.ulRtn != 0)
       {
         return SystemPara.ulRtn;
@@ -411,7 +411,7 @@ namespace talraVex.Class
 
       SystemPara.MID = SysUtility.ByteArrayToHexString(SystemPara.SXB0Data);
 
-      SystemPara.ulRtn = AuthNReadSector(7, 1, keyList, foreKey, CardK3, baCSN, rData);
+      SystemPara.ulRtn = AuthNReadSector(7, 1, keyList, keyBuf, bKeyTypeA, baCSN, rData);
       if (SystemPara.ulRtn != 0)
       {
         return SystemPara.ulRtn;
@@ -439,7 +439,7 @@ namespace talraVex.Class
 		//   if IC status not (abolished, uninitialized, undefined), 
 		//    return -19;
 		//-------------------------------------------------------
-		SystemPara.ulRtn = AuthNReadSector(1, 1, keyList, foreKey, SextSecter, baCSN, rData);
+		SystemPara.ulRtn = AuthNReadSector(1, 1, keyList, keyBuf, bKeyTypeB, baCSN, rData);
 		if (SystemPara.ulRtn != 0)
 		{
 			return SystemPara.ulRtn;
@@ -471,7 +471,7 @@ namespace talraVex.Class
 			}
         }
 
-      SystemPara.ulRtn = AuthNReadSector(6, 1, keyList, foreKey, SextSecter, baCSN, rData);
+      SystemPara.ulRtn = AuthNReadSector(6, 1, keyList, keyBuf, bKeyTypeB, baCSN, rData);
       if (SystemPara.ulRtn != 0)
       {
         return SystemPara.ulRtn;
@@ -519,7 +519,7 @@ namespace talraVex.Class
       //-------------------------------------------------------
       if (SystemPara.inCmdType.Equals("1"))
       {
-        SystemPara.ulRtn = AuthNReadSector(2, 3, keyList, foreKey, CardK3, baCSN, rData);
+        SystemPara.ulRtn = AuthNReadSector(2, 3, keyList, keyBuf, bKeyTypeA, baCSN, rData);
         if (SystemPara.ulRtn != 0)
         {
           return SystemPara.ulRtn;
@@ -545,7 +545,7 @@ namespace talraVex.Class
       //-------------------------------------------------------
       if (SystemPara.inCmdType.Equals("1"))
       {
-        SystemPara.ulRtn = AuthNReadSector(4, 3, keyList, foreKey, SextSecter, baCSN, rData);
+        SystemPara.ulRtn = AuthNReadSector(4, 3, keyList, keyBuf, bKeyTypeB, baCSN, rData);
         if (SystemPara.ulRtn != 0)
         {
           return SystemPara.ulRtn;
@@ -558,7 +558,7 @@ namespace talraVex.Class
       //-------------------------------------------------------
       if (SystemPara.inCmdType.Equals("1"))
       {
-        SystemPara.ulRtn = AuthNReadSector(5, 3, keyList, foreKey, SextSecter, baCSN, rData);
+        SystemPara.ulRtn = AuthNReadSector(5, 3, keyList, keyBuf, bKeyTypeB, baCSN, rData);
         if (SystemPara.ulRtn != 0)
         {
           return SystemPara.ulRtn;

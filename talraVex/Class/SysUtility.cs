@@ -290,10 +290,10 @@ namespace talraVex.Class
         /// <summary>
         /// The verification code is just the hex form of its bytes.
         /// </summary>
-        public static string BindVeriCode(byte[] byteSSC)
+        public static string BindVeriCode(byte[] byteVeriCode)
         {
             //將ByteArray轉成HexString
-            return ByteArrayToHexString(byteSSC);
+            return ByteArrayToHexString(byteVeriCode);
         }
         #endregion
         #region ==============  GenTimesByte >>轉換日期型態(過日產生UnixTime 23:59:59秒時間共4Byte) Function(return Byte[]) ==============
@@ -321,15 +321,15 @@ namespace talraVex.Class
         /// </summary>
         public static int GetExchangeAFile()
         {
-            String readData = SystemPara.AFilePath + SystemPara.MID + ".txt";
+            String readFile = SystemPara.AFilePath + SystemPara.MID + ".txt";
             string data = String.Empty;
             int iRetn = (int)SystemPara.msgCode.File_Input_ERR;
 
-            if (File.Exists(readData))
+            if (File.Exists(readFile))
             {
                 try
                 {
-                    using (StreamReader sr = new StreamReader(readData))
+                    using (StreamReader sr = new StreamReader(readFile))
                     {
                         data = sr.ReadLine();
                     }
@@ -401,16 +401,16 @@ namespace talraVex.Class
         {
             try
             {
-                string loc = string.Empty;
+                string cardNo = string.Empty;
                 if ((string.IsNullOrEmpty(SystemPara.MID)))
                 {
-                    loc = "NoFileEx";
+                    cardNo = "NoFileEx";
                 }
                 else
                 {
                     // Substring(0, 8) throws if MID is shorter than 8 characters. The exception is
                     // caught below and -98 is returned.
-                    loc = SystemPara.MID.Substring(0, 8);
+                    cardNo = SystemPara.MID.Substring(0, 8);
                 }
                 StringBuilder outData = new StringBuilder();
                 // "D4" gives "0000" for success. A negative code with "D3" gives the sign plus
@@ -423,11 +423,11 @@ namespace talraVex.Class
                 {
                     outData.Append(SystemPara.ulRtn.ToString("D3"));
                 }
-                outData.Append(loc);
+                outData.Append(cardNo);
 
-                string dPathFile = SystemPara.BFilePath + loc;
+                string dPathFile = SystemPara.BFilePath + cardNo;
                 // A full detail record with a .txt name is written only when the run succeeded and
-                // the command type is "2". In every other case only the code and location go to a
+                // the command type is "2". In every other case only the code and card number go to a
                 // file ending in _err.txt.
                 if (SystemPara.ulRtn.Equals(0) && SystemPara.inCmdType.Equals("2"))
                 {
@@ -436,7 +436,7 @@ namespace talraVex.Class
                     //固定
                     outData.Append("D");
                     //票卡編號
-                    outData.Append(loc);
+                    outData.Append(cardNo);
                     //2 byte空白
                     outData.Append(new string(' ', 4));
                     //卡片發行日
@@ -483,7 +483,7 @@ namespace talraVex.Class
                 }
 
                 // The request file is deleted only after the result has been written.
-                dPathFile = SystemPara.AFilePath + loc + ".txt";
+                dPathFile = SystemPara.AFilePath + cardNo + ".txt";
                 if (File.Exists(dPathFile))
                     File.Delete(dPathFile);
                 return 0;
@@ -494,7 +494,7 @@ namespace talraVex.Class
             }
         }
         #endregion
-        #region ==============  LogWrite>>Log紀錄 ==============
+        #region ==============  WriteLog>>Log紀錄 ==============
 
         /// <summary>
         /// Adds a line to the daily log yyyyMMdd.dat in logPath, or to yyyyMMdd.dat.err when ulRtn
